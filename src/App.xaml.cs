@@ -1,0 +1,20 @@
+using System;
+
+namespace NFCUIDReaderWPF {
+    public class App : System.Windows.Application {
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.8.1.0")]
+        public void InitializeComponent() {
+            this.StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
+        }
+
+        [System.STAThreadAttribute()]
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.8.1.0")]
+        public static void Main() {
+            App app = new App();
+            app.InitializeComponent();
+            app.Run();
+        }
+    }
+}
