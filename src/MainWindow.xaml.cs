@@ -48,7 +48,10 @@ namespace NFCUIDReaderWPF {
             context.Establish(SCardScope.System);
 
             var reader = new SCardReader(context);
-            reader.Connect(strReaderName, SCardShareMode.Shared, SCardProtocol.Any);
+            if (reader.Connect(strReaderName, SCardShareMode.Shared, SCardProtocol.Any) != 0) {
+                context.Dispose();
+                throw new InvalidOperationException("Connect failed.");
+            }
             reader.Status(out var readerNames, out var state, out var protocol, out var answer);
 
             var results = string.Format("Card detected:{1}" + "Protocol: {0}{1}" + "State: {2}{1}" + "ATR: {3}{1}", protocol, Environment.NewLine, state, BitConverter.ToString(answer ?? new byte[] { }));
@@ -69,12 +72,15 @@ namespace NFCUIDReaderWPF {
             var sendApdu = apdu.ToArray();
             var protocol2 = SCardPCI.GetPci(reader.ActiveProtocol);
 
-            reader.Transmit(
+            if (reader.Transmit(
                  protocol2,
                  sendApdu,
                  sendPci,
                  ref ioBuffer
-                );
+                ) != 0) {
+                context.Dispose();
+                throw new InvalidOperationException("Transmit failed.");
+            }
 
             var response = new ResponseApdu(ioBuffer, IsoCase.Case1, reader.ActiveProtocol);
 
@@ -84,6 +90,9 @@ namespace NFCUIDReaderWPF {
 
                 context.Dispose();
                 reader.Dispose();
+                if (response.SW1 != 0x90) {
+                    throw new InvalidOperationException("GET DATA failed.");
+                }
                 return $"UID^{responseData}^";
             }
 

@@ -98,13 +98,11 @@ namespace PCSC {
         public void Dispose() => Disconnect(SCardReaderDisposition.Leave);
     }
 
-    /// <summary>SCARD_IO_REQUEST: the protocol header that SCardTransmit fills in for the response.</summary>
     [StructLayout(LayoutKind.Sequential)]
     public class SCardPCI {
         int protocol = 0;
         int length = 8;
 
-        /// <summary>winscard's own SCARD_IO_REQUEST for the protocol (g_rgSCardT0Pci, g_rgSCardT1Pci, g_rgSCardRawPci).</summary>
         public static IntPtr GetPci(SCardProtocol protocol) =>
             WinSCard.GetProcAddress(WinSCard.LoadLibrary("winscard.dll"), $"g_rgSCard{protocol}Pci");
     }
@@ -169,7 +167,6 @@ namespace PCSC.Iso7816 {
         public byte P2 { get; set; }
         public byte Le { get; set; }
 
-        /// <summary>CLA INS P1 P2 Le.</summary>
         public byte[] ToArray() => new[] { CLA, (byte)Instruction, P1, P2, Le };
     }
 
@@ -184,7 +181,6 @@ namespace PCSC.Iso7816 {
         public byte SW2 => response[response.Length - 1];
         public bool HasData => response.Length > 2;
 
-        /// <summary>The bytes before SW1.</summary>
         public byte[] GetData() {
             var data = new byte[response.Length - 2];
             Array.Copy(response, data, data.Length);
