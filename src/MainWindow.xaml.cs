@@ -19,16 +19,16 @@ namespace NFCUIDReaderWPF {
         private void Button_Click(object sender, RoutedEventArgs e) {
             using (var context = ContextFactory.Instance.Establish(SCardScope.User)) {
                 try {
-                    var ppcscFirstReader = context.GetReaders().FirstOrDefault(); ;
-                    if (ppcscFirstReader == null) {
+                    var firstReader = context.GetReaders().FirstOrDefault();
+                    if (firstReader == null) {
                         Console.WriteLine("No reader connected.");
                         return;
                     }
 
-                    using (var readerConex = context.ConnectReader(ppcscFirstReader, SCardShareMode.Shared, SCardProtocol.Any)) {
+                    using (var readerConex = context.ConnectReader(firstReader, SCardShareMode.Shared, SCardProtocol.Any)) {
                         readerConex.GetStatus();
 
-                        var results = ReadCard(ppcscFirstReader.ToString(), true);
+                        var results = ReadCard(firstReader.ToString(), true);
                         results = results.Replace("UID^", "");
                         results = results.Replace("^", "");
                         results = results.Replace("-", "");
