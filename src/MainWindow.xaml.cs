@@ -25,8 +25,8 @@ namespace NFCUIDReaderWPF {
                         return;
                     }
 
-                    using (var readerConex = context.ConnectReader(firstReader, SCardShareMode.Shared, SCardProtocol.Any)) {
-                        readerConex.GetStatus();
+                    using (var reader = context.ConnectReader(firstReader, SCardShareMode.Shared, SCardProtocol.Any)) {
+                        reader.GetStatus();
 
                         var results = ReadCard(firstReader.ToString(), true);
                         results = results.Replace("UID^", "");
