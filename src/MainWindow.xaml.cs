@@ -65,17 +65,17 @@ namespace NFCUIDReaderWPF {
             };
 
             reader.BeginTransaction();
-            var sendPci = new SCardPCI();
+            var receivePci = new SCardPCI();
 
             var ioBuffer = new byte[256];
 
             var sendApdu = apdu.ToArray();
-            var protocol2 = SCardPCI.GetPci(reader.ActiveProtocol);
+            var sendPci = SCardPCI.GetPci(reader.ActiveProtocol);
 
             if (reader.Transmit(
-                 protocol2,
-                 sendApdu,
                  sendPci,
+                 sendApdu,
+                 receivePci,
                  ref ioBuffer
                 ) != 0) {
                 context.Dispose();
