@@ -28,7 +28,7 @@ namespace NFCUIDReaderWPF {
                     using (var reader = context.ConnectReader(firstReader, SCardShareMode.Shared, SCardProtocol.Any)) {
                         reader.GetStatus();
 
-                        var results = ReadCard(firstReader.ToString(), true);
+                        var results = ReadCard(firstReader, true);
                         results = results.Replace("UID^", "");
                         results = results.Replace("^", "");
                         results = results.Replace("-", "");
